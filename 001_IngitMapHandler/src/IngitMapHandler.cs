@@ -1241,8 +1241,8 @@ namespace IngitMapHandler
 		}
 
 		/// <summary>
-		/// Managed fields are cleared only when disposing is true. The COM control is released in
-		/// either case.
+		/// Managed fields are cleared only when disposing is true. The control is disposed in either
+		/// case.
 		/// </summary>
 		private void Dispose(bool disposing)
 		{
@@ -1278,9 +1278,9 @@ namespace IngitMapHandler
 					var gwxMap = Interlocked.Exchange(ref _gwxMap, null);
 					if (gwxMap != null)
 					{
-						// ReleaseComObject drops this wrapper's reference to the underlying COM
-						// object.
-						Marshal.ReleaseComObject(gwxMap);
+						// The control wrapper is not a COM object: disposing it releases the
+						// control.
+						gwxMap.Dispose();
 					}
 
 					Interlocked.Exchange(ref _mapAttached, 0);

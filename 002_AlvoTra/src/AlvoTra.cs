@@ -1245,6 +1245,21 @@ namespace AlvoTra
 			if (!_disposed && dalvitixMap != null && _mapAttached == 1 &&
 				!string.IsNullOrEmpty(address))
 			{
+				var addressInfo = default(IAddressInfo);
+				Interlocked.Exchange(ref addressInfo, _activeChartAddressInfo);
+				try
+				{
+					// The search covers the active chart, the last one loaded.
+					double latitude = 0, longitude = 0;
+					if (addressInfo != null && addressInfo.FindAddress(address, ref latitude, ref longitude))
+					{
+						return new GeoPoint { Latitude = latitude, Longitude = longitude };
+					}
+				}
+				catch (Exception exception)
+				{
+					Logger.ErrorException("Ошибка LookForAddress()", exception);
+				}
 			}
 			return ErrorGeoPoint;
 		}

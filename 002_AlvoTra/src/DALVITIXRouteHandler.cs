@@ -4,7 +4,6 @@ using System.Threading;
 using NLog;
 using CityGuidePlugInLib;
 using MapHandler;
-using GRouteType = CityGuidePlugInLib.RouteType;
 using GRoute = CityGuidePlugInLib.IRoute;
 using MapHType = MapHandler.RouteType;
 using System.Collections.Generic;

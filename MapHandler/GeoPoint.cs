@@ -1,0 +1,11 @@
+namespace MapHandler
+{
+	/// <summary>
+	/// Географические координаты, градусы.
+	/// </summary>
+	public struct GeoPoint
+	{
+		public double Latitude { get; set; }
+		public double Longitude { get; set; }
+	}
+}

@@ -1,0 +1,11 @@
+namespace MapHandler
+{
+	/// <summary>
+	/// Тип карты.
+	/// </summary>
+	public enum MapType
+	{
+		Vector,
+		OnLine
+	}
+}

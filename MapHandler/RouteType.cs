@@ -1,0 +1,12 @@
+namespace MapHandler
+{
+	/// <summary>
+	/// Тип прокладки маршрута.
+	/// </summary>
+	public enum RouteType
+	{
+		ShortRoute,
+		CarDistance,
+		CarTime
+	}
+}
