@@ -1,7 +1,7 @@
 // Stand-in for the CityGuide ActiveX map control (AxCityGuideControlLib, CityGuidePlugInLib,
 // GeoDataServerLib): only the members that AlvoTra and DALVITIXRouteHandler use, working on the
-// stand-in map files. The view works in radians; routes, address look-ups and chart areas in
-// degrees.
+// stand-in map files. The view and the geo query work in radians; routes, address look-ups and
+// chart areas in degrees.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -115,11 +115,11 @@ namespace AxCityGuideControlLib
 		}
 
 		/// <summary>
-		/// The nearest address point, or null with no address loaded.
+		/// The nearest address point to a point in radians, or null with no address loaded.
 		/// </summary>
 		public object GeoQuery(double latitude, double longitude)
 		{
-			var title = NearestAddress(latitude, longitude);
+			var title = NearestAddress(latitude * 180 / Math.PI, longitude * 180 / Math.PI);
 			return title.Length == 0 ? null : new GeoQueryInfo(title);
 		}
 

@@ -270,6 +270,7 @@ namespace MapHandlers.Tests
 			using (var handler = WithMap(kind))
 			{
 				Assert.Equal("Mill street 5", handler.FindNearestAddress(Geo(55.7482, 37.6085)));
+				Assert.Equal("Mill street 9", handler.FindNearestAddress(Geo(55.7442, 37.6318)));
 				Near(Mill9, handler.LookForAddress("mill street 9"), 1e-9);
 				Assert.Equal(handler.ErrorGeoPoint, handler.LookForAddress("Nowhere lane 1"));
 			}

@@ -173,7 +173,7 @@ namespace AlvoTra
                             _lastButton = MouseButtons.Middle;
 						    break;
 					}
-                    if (shandler.Invoke(this, e.button == 1 ? MouseActions.LeftButtonDown : MouseActions.RightButtonDown,
+                    if ((e.button == 1 || e.button == 2) && shandler.Invoke(this, e.button == 1 ? MouseActions.LeftButtonDown : MouseActions.RightButtonDown,
 						new Point(e.x, e.y)))
 					{
 						// Flags that the handler consumed this press. The Click handler below
@@ -198,8 +198,9 @@ namespace AlvoTra
 			{
 				try
 				{
-					shandler.Invoke(this, e.button == 1 ? MouseActions.LeftButtonUp : MouseActions.RightButtonUp,
-						new Point(e.x, e.y));
+					if (e.button == 1 || e.button == 2)
+						shandler.Invoke(this, e.button == 1 ? MouseActions.LeftButtonUp : MouseActions.RightButtonUp,
+							new Point(e.x, e.y));
 				}
 				catch (Exception exception)
 				{
@@ -405,12 +406,11 @@ namespace AlvoTra
 				{
 					try
 					{
-						// Unlike Dev2Geo, an untouched output is not checked here. A sentinel
-						// would be converted to degrees and returned as a real point.
+						// As in Dev2Geo, an untouched latitude or longitude yields ErrorGeoPoint.
 						double lat = int.MinValue;
 						double lon = int.MinValue;
 						dalvitixMap.ScreenToGeo(_lastWindowCenter.X, _lastWindowCenter.Y, ref lat, ref lon);
-						return new GeoPoint
+						return lat == int.MinValue || lon == int.MinValue ? ErrorGeoPoint : new GeoPoint
 						{
 							Latitude = ConvertToDegree(lat),
 							Longitude = ConvertToDegree(lon),
@@ -1222,7 +1222,7 @@ namespace AlvoTra
 			{
 				try
 				{
-					var geoQueryInfo = (IGeoQueryInfo) dalvitixMap.GeoQuery(geo.Latitude, geo.Longitude);
+					var geoQueryInfo = (IGeoQueryInfo) dalvitixMap.GeoQuery(ConvertToRad(geo.Latitude), ConvertToRad(geo.Longitude));
 					if (geoQueryInfo != null)
 					{
 						return geoQueryInfo.GetTitle();

@@ -168,9 +168,9 @@ namespace AlvoTra
 				var info = Interlocked.Exchange(ref _route, (IRouteInfo)route.GetRouteInfo());
 				if (info != null) Marshal.ReleaseComObject(info);
 
-				// The route counts as calculated only when the engine returned route info; on
-				// failure the flag keeps its last value.
-				if (_route != null) Interlocked.Exchange(ref _routeCalculated, 1);
+				// The route counts as calculated only when the engine returned route info; when it
+				// returned none, the flag is cleared.
+				Interlocked.Exchange(ref _routeCalculated, _route != null ? 1 : 0);
 			}
 			catch (Exception ex)
 			{
