@@ -432,7 +432,7 @@ namespace IngitMapHandler
 
 					// Таймер перерисовки карт  (нужен для того, чтобы отображались маршруты, загруженные
 					// в карту спустя секунду или две после загрузки карт)
-					Interlocked.CompareExchange(ref _autoRefreshTimer, new Timer(), (Timer)null);
+					Interlocked.CompareExchange(ref _autoRefreshTimer, new Timer(), null);
 					var autoRefreshTimer = default(Timer);
 					Interlocked.Exchange(ref autoRefreshTimer, _autoRefreshTimer);
 					if (autoRefreshTimer != null)
@@ -575,8 +575,7 @@ namespace IngitMapHandler
 				{
 					double latitude, longitude;
 					gwxMap.Dev2Geo(x, y, out latitude, out longitude);
-					var point = new GeoPoint { Latitude = latitude, Longitude = longitude };
-					return point;
+					return new GeoPoint { Latitude = latitude, Longitude = longitude };
 				}
 				catch (Exception ex)
 				{
@@ -605,8 +604,7 @@ namespace IngitMapHandler
 				{
 					// Each point goes through the single-point overload, so a failed point yields
 					// ErrorPoint and does not stop the sequence.
-					var point = Geo2Dev(geo);
-					yield return point;
+					yield return Geo2Dev(geo);
 				}
 			}
 		}
@@ -625,8 +623,7 @@ namespace IngitMapHandler
 			{
 				foreach (var screen in screenCoords)
 				{
-					var geo = Dev2Geo(screen);
-					yield return geo;
+					yield return Dev2Geo(screen);
 				}
 			}
 		}
@@ -712,10 +709,9 @@ namespace IngitMapHandler
 			{
 				try
 				{
-					double x, y;
-					gwxMap.Dev2Geo(point.X, point.Y, out x, out y);
-					var geo = new GeoPoint { Latitude = x, Longitude = y };
-					return geo;
+					double latitude, longitude;
+					gwxMap.Dev2Geo(point.X, point.Y, out latitude, out longitude);
+					return new GeoPoint { Latitude = latitude, Longitude = longitude };
 				}
 				catch (Exception ex)
 				{
@@ -857,7 +853,7 @@ namespace IngitMapHandler
 		/// <param name="to">Конечная точка маршрута.</param>
 		/// <param name="routeType">Тип маршрута.</param>
 		/// <returns>Построенный маршрут.</returns>
-		public IRoute MakeRoute(GeoPoint @from, GeoPoint to, RouteType routeType)
+		public IRoute MakeRoute(GeoPoint from, GeoPoint to, RouteType routeType)
 		{
 			return MakeExtendedRoute(from, to, routeType);
 		}
@@ -1095,8 +1091,7 @@ namespace IngitMapHandler
 					{
 						double latitude, longitude;
 						gwxMap.GetGeoCenter(out latitude, out longitude);
-						var point = new GeoPoint { Latitude = latitude, Longitude = longitude };
-						return point;
+						return new GeoPoint { Latitude = latitude, Longitude = longitude };
 					}
 					catch (Exception ex)
 					{
@@ -1164,7 +1159,7 @@ namespace IngitMapHandler
 		/// <summary>
 		/// Константа: координаты точки, которые будут возвращаться, если были ошибки.
 		/// </summary>
-		private static readonly GeoPoint ErrorGeoPointConst = new GeoPoint { Latitude = -2147483648, Longitude = -2147483648 };
+		private static readonly GeoPoint ErrorGeoPointConst = new GeoPoint { Latitude = int.MinValue, Longitude = int.MinValue };
 
 		/// <summary>
 		/// Особые координаты, которые возаращаетфя, если была ошибка.
