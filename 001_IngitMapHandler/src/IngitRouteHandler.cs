@@ -207,7 +207,7 @@ namespace IngitMapHandler
                         Logger.ErrorException("Ошибка при получении длительности проложенного маршрута", ex);
                     }
                 }
-                return TimeSpan.FromTicks(0);
+                return TimeSpan.Zero;
             }
         }
 
@@ -232,8 +232,8 @@ namespace IngitMapHandler
                     {
                         var lastIslandDuration = new TimeSpan();
                         table.MoveFirst();
-                        var lnRunningDistance = 0.0;
-                        var lrsRunningDuration = new TimeSpan();
+                        var runningDistance = 0.0;
+                        var runningDuration = new TimeSpan();
                         // The loop body runs before MoveNext is checked, so it assumes the table
                         // has at least one row after MoveFirst. The loop ends when MoveNext
                         // returns -1.
@@ -268,13 +268,13 @@ namespace IngitMapHandler
                                                     Latitude = (double) table.getValue(1),
                                                     Longitude = (double) table.getValue(2),
                                                     Name = (string) table.getValue(4),
-                                                    Distance = lnRunningDistance,
-                                                    Duration = lrsRunningDuration
+                                                    Distance = runningDistance,
+                                                    Duration = runningDuration
                                                 });
                             // These are read after the point is added, so they apply to the next
                             // key point and not to this one.
-                            lnRunningDistance = (double) table.getValue(5);
-                            lrsRunningDuration = TimeSpan.FromSeconds((double) table.getValue(6));
+                            runningDistance = (double) table.getValue(5);
+                            runningDuration = TimeSpan.FromSeconds((double) table.getValue(6));
                             // Column 7 holds an optional nested table of road points. Road points
                             // follow their key point in the output and use a different column
                             // layout: 0=Lat, 1=Lon, 2=Name.
@@ -769,9 +769,9 @@ namespace IngitMapHandler
                 // The field is swapped to null before release, so concurrent readers see either
                 // the live object or null. Other members hold local copies, which are still
                 // invalid after release.
-                var exRoute = Interlocked.Exchange(ref _route, null);
-                if (exRoute != null)
-                    Marshal.ReleaseComObject(exRoute);
+                var route = Interlocked.Exchange(ref _route, null);
+                if (route != null)
+                    Marshal.ReleaseComObject(route);
                 // The flag is set last. Members that check _disposed before this point may still
                 // find _route already null, and their null checks cover that case.
                 _disposed = true;
