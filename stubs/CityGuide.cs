@@ -1,5 +1,5 @@
 // Stand-in for the CityGuide ActiveX map control (AxCityGuideControlLib, CityGuidePlugInLib,
-// GeoDataServerLib): only the members that AlvoTra and DALVITIXRouteHandler use, working on the
+// GeoDataServerLib): only the members that AlvoTra and CityGuideRouteHandler use, working on the
 // stand-in map files. The view and the geo query work in radians; routes, address look-ups and
 // chart areas in degrees.
 using System;

@@ -36,12 +36,12 @@ namespace AlvoTra
 
 		private Action<IMapHandler, Graphics, Rectangle> _selfDrawHandler;
 		private Func<IMapHandler, MouseActions, Point, bool> _mouseActionHandler;
-		private AxCityGuideControl _dalvitixMap;
+		private AxCityGuideControl _cityGuideMap;
 		private int _selfDrawActivated;
 		private int _mouseHandlerActivated;
 		private int _mapAttached;
 		private bool _disposed;
-		private DALVITIXRouteHandler _lastRoute;
+		private CityGuideRouteHandler _lastRoute;
 		private MapInfo[] _mapInfos;
 		private Point _lastMouseCoords;
 		private MouseButtons _lastButton;
@@ -70,7 +70,7 @@ namespace AlvoTra
 		{
 			try
 			{
-				Interlocked.Exchange(ref _dalvitixMap, new AxCityGuideControl());
+				Interlocked.Exchange(ref _cityGuideMap, new AxCityGuideControl());
 
 				_lastMouseCoords = new Point();
 				_lastWindowCenter = new Point();
@@ -78,23 +78,23 @@ namespace AlvoTra
 			catch (Exception exception)
 			{
 				Logger.ErrorException("Ошибка инициализации карты", exception);
-				Interlocked.Exchange(ref _dalvitixMap, null);
+				Interlocked.Exchange(ref _cityGuideMap, null);
 			}
 		}
 
-		internal AxCityGuideControl DALVITIXMap
+		internal AxCityGuideControl CityGuideMap
 		{
 			get
 			{
 				AxCityGuideControl obj = null;
 				// Reads the field through an atomic exchange into a local, so each caller works on
 				// one consistent reference.
-				Interlocked.Exchange(ref obj, _dalvitixMap);
+				Interlocked.Exchange(ref obj, _cityGuideMap);
 				return obj;
 			}
 		}
 
-		private void DALVITIXMapSelfDraw(object sender, _DCityGuideControlEvents_SelfDrawEvent e)
+		private void CityGuideMapSelfDraw(object sender, _DCityGuideControlEvents_SelfDrawEvent e)
 		{
 			Action<IMapHandler, Graphics, Rectangle> shandler = null;
 			Interlocked.Exchange(ref shandler, _selfDrawHandler);
@@ -149,7 +149,7 @@ namespace AlvoTra
 		/// Remembers the pointer position and button, because the DblClick event carries no
 		/// coordinates or button of its own.
 		/// </summary>
-		private void DALVITIXMapOnMouseDown(object sender, _DCityGuideControlEvents_MouseDownEvent e)
+		private void CityGuideMapOnMouseDown(object sender, _DCityGuideControlEvents_MouseDownEvent e)
 		{
 			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
 			Interlocked.Exchange(ref shandler, _mouseActionHandler);
@@ -188,7 +188,7 @@ namespace AlvoTra
 			}
 		}
 
-		private void DALVITIXMapOnMouseUp(object sender, _DCityGuideControlEvents_MouseUpEvent e)
+		private void CityGuideMapOnMouseUp(object sender, _DCityGuideControlEvents_MouseUpEvent e)
 		{
 			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
 			Interlocked.Exchange(ref shandler, _mouseActionHandler);
@@ -209,7 +209,7 @@ namespace AlvoTra
 			}
 		}
 
-		private void DALVITIXMapOnMouseMove(object sender, _DCityGuideControlEvents_MouseMoveEvent e)
+		private void CityGuideMapOnMouseMove(object sender, _DCityGuideControlEvents_MouseMoveEvent e)
 		{
 			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
 			Interlocked.Exchange(ref shandler, _mouseActionHandler);
@@ -228,7 +228,7 @@ namespace AlvoTra
 			}
 		}
 
-		private void DALVITIXMapOnMouseDblClick(object sender, EventArgs e)
+		private void CityGuideMapOnMouseDblClick(object sender, EventArgs e)
 		{
 			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
 			Interlocked.Exchange(ref shandler, _mouseActionHandler);
@@ -253,7 +253,7 @@ namespace AlvoTra
 			}
 		}
 
-		private void DALVITIXMapOnMouseClick(object sender, EventArgs e)
+		private void CityGuideMapOnMouseClick(object sender, EventArgs e)
 		{
 			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
 			Interlocked.Exchange(ref shandler, _mouseActionHandler);
@@ -277,13 +277,13 @@ namespace AlvoTra
 			// already-subscribed handler reads.
 			if (!_disposed && handler != null && Interlocked.CompareExchange(ref _selfDrawActivated, 1, 0) == 0)
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				if (dalvitixMap != null)
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				if (cityGuideMap != null)
 				{
 					try
 					{
-						dalvitixMap.SelfDraw += DALVITIXMapSelfDraw;
+						cityGuideMap.SelfDraw += CityGuideMapSelfDraw;
 					}
 					catch (Exception exception)
 					{
@@ -300,17 +300,17 @@ namespace AlvoTra
 			// subscriptions but silences forwarding.
 			if (!_disposed && handler != null && Interlocked.CompareExchange(ref _mouseHandlerActivated, 1, 0) == 0)
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				if (dalvitixMap != null)
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				if (cityGuideMap != null)
 				{
 					try
 					{
-						dalvitixMap.MouseDownEvent += DALVITIXMapOnMouseDown;
-						dalvitixMap.MouseUpEvent += DALVITIXMapOnMouseUp;
-						dalvitixMap.MouseMoveEvent += DALVITIXMapOnMouseMove;
-						dalvitixMap.DblClick += DALVITIXMapOnMouseDblClick;
-						dalvitixMap.ClickEvent += DALVITIXMapOnMouseClick;
+						cityGuideMap.MouseDownEvent += CityGuideMapOnMouseDown;
+						cityGuideMap.MouseUpEvent += CityGuideMapOnMouseUp;
+						cityGuideMap.MouseMoveEvent += CityGuideMapOnMouseMove;
+						cityGuideMap.DblClick += CityGuideMapOnMouseDblClick;
+						cityGuideMap.ClickEvent += CityGuideMapOnMouseClick;
 					}
 					catch (Exception exception)
 					{
@@ -333,11 +333,11 @@ namespace AlvoTra
 		{
 			get
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
 				// Maps are expected under a MAPS folder in the application base directory. An
 				// empty string is returned when there is no control.
-				return !_disposed && dalvitixMap != null ? Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "MAPS") : string.Empty;
+				return !_disposed && cityGuideMap != null ? Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "MAPS") : string.Empty;
 			}
 		}
 
@@ -345,13 +345,13 @@ namespace AlvoTra
 		{
 			get
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 				{
 					try
 					{
-						return dalvitixMap.GetScale();
+						return cityGuideMap.GetScale();
 					}
 					catch (Exception exception)
 					{
@@ -362,15 +362,15 @@ namespace AlvoTra
 			}
 			set
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 				{
 					try
 					{
 						// Zooms around the last drawn centre. Before any SelfDraw, that point is
 						// (0,0).
-						dalvitixMap.SetScale(value, _lastWindowCenter.X, _lastWindowCenter.Y);
+						cityGuideMap.SetScale(value, _lastWindowCenter.X, _lastWindowCenter.Y);
 					}
 					catch (Exception exception)
 					{
@@ -384,11 +384,11 @@ namespace AlvoTra
 		{
 			get
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 				{
-					DALVITIXRouteHandler lastRoute = null;
+					CityGuideRouteHandler lastRoute = null;
 					Interlocked.Exchange(ref lastRoute, _lastRoute);
 					return lastRoute;
 				}
@@ -400,16 +400,16 @@ namespace AlvoTra
 		{
 			get
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 				{
 					try
 					{
 						// As in Dev2Geo, an untouched latitude or longitude yields ErrorGeoPoint.
 						double lat = int.MinValue;
 						double lon = int.MinValue;
-						dalvitixMap.ScreenToGeo(_lastWindowCenter.X, _lastWindowCenter.Y, ref lat, ref lon);
+						cityGuideMap.ScreenToGeo(_lastWindowCenter.X, _lastWindowCenter.Y, ref lat, ref lon);
 						return lat == int.MinValue || lon == int.MinValue ? ErrorGeoPoint : new GeoPoint
 						{
 							Latitude = ConvertToDegree(lat),
@@ -425,13 +425,13 @@ namespace AlvoTra
 			}
 			set
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 				{
 					try
 					{
-						dalvitixMap.CenterGeoPoint(ConvertToRad(value.Latitude), ConvertToRad(value.Longitude));
+						cityGuideMap.CenterGeoPoint(ConvertToRad(value.Latitude), ConvertToRad(value.Longitude));
 					}
 					catch (Exception exception)
 					{
@@ -446,9 +446,9 @@ namespace AlvoTra
 			get
 			{
 				if (_disposed) return null;
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				return dalvitixMap;
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				return cityGuideMap;
 			}
 		}
 
@@ -459,16 +459,16 @@ namespace AlvoTra
 		{
 			get
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
 
-				if (_disposed || dalvitixMap == null)
+				if (_disposed || cityGuideMap == null)
 				{
 					return false;
 				}
 				// This getter has a side effect: it refreshes the attached flag from the live
 				// chart count, so charts loaded directly into the control are picked up here.
-				var nch = dalvitixMap.GetNumberOfCharts();
+				var nch = cityGuideMap.GetNumberOfCharts();
 				Interlocked.Exchange(ref _mapAttached, nch > 0 ? 1 : 0);
 				return !_disposed && _mapAttached == 1;
 			}
@@ -478,9 +478,9 @@ namespace AlvoTra
 		{
 			get
 			{
-				AxCityGuideControl dalvitixMap = null;
-				Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-				return !_disposed && dalvitixMap != null;
+				AxCityGuideControl cityGuideMap = null;
+				Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+				return !_disposed && cityGuideMap != null;
 			}
 		}
 
@@ -488,16 +488,16 @@ namespace AlvoTra
 
 		public bool AddMap(string path)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null)
 			{
 				try
 				{
 					// The attached flag follows the chart count, not the insert result. It is true
 					// whenever any chart is loaded, even if this insert failed.
-					var bResult = dalvitixMap.InsertChart(path);
-					var nch = dalvitixMap.GetNumberOfCharts();
+					var bResult = cityGuideMap.InsertChart(path);
+					var nch = cityGuideMap.GetNumberOfCharts();
 					Interlocked.Exchange(ref _mapAttached, nch > 0 ? 1 : 0);
 					UpdateActiveChart();
 					UpdateMapInfos();
@@ -514,14 +514,14 @@ namespace AlvoTra
 
 		public void RemoveMap(string mapName)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null)
 			{
 				try
 				{
-					dalvitixMap.RemoveChart(mapName);
-					var nch = dalvitixMap.GetNumberOfCharts();
+					cityGuideMap.RemoveChart(mapName);
+					var nch = cityGuideMap.GetNumberOfCharts();
 					Interlocked.Exchange(ref _mapAttached, nch > 0 ? 1 : 0);
 					UpdateActiveChart();
 					UpdateMapInfos();
@@ -535,19 +535,19 @@ namespace AlvoTra
 
 		private void UpdateActiveChart()
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null)
 			{
 				try
 				{
-					var nch = dalvitixMap.GetNumberOfCharts();
+					var nch = cityGuideMap.GetNumberOfCharts();
 					if (nch > 0)
 					{
 						// Swaps in the last chart in the list as the active one and releases the
 						// RCW of the one it replaces. When the count is above zero, the new chart
 						// is always stored before the old one is released.
-						var chart = Interlocked.Exchange(ref _activeChart, (IChart) dalvitixMap.GetChartInfo(nch - 1));
+						var chart = Interlocked.Exchange(ref _activeChart, (IChart) cityGuideMap.GetChartInfo(nch - 1));
 						if (chart != null)
 						{
 							Marshal.ReleaseComObject(chart);
@@ -600,19 +600,19 @@ namespace AlvoTra
 
 		private void UpdateMapInfos()
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
 			// With no chart attached, the cached infos are cleared, and GetMapInfos then returns
 			// an empty array.
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				var chList = new List<MapInfo>();
 				try
 				{
-					var nch = dalvitixMap.GetNumberOfCharts();
+					var nch = cityGuideMap.GetNumberOfCharts();
 					for (uint i = 0; i < nch; i++)
 					{
-						var ch = (IChart) dalvitixMap.GetChartInfo(i);
+						var ch = (IChart) cityGuideMap.GetChartInfo(i);
 						if (ch != null)
 						{
 							double north = 0, west = 0, south = 0, east = 0;
@@ -658,20 +658,20 @@ namespace AlvoTra
 
 		public MapInfo[] GetMapInfos()
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
 			MapInfo[] mapInfos = null;
 			Interlocked.Exchange(ref mapInfos, _mapInfos);
 			// Never returns null. An empty array stands for no maps, no control or a disposed
 			// handler.
-			return !_disposed && dalvitixMap != null && _mapAttached == 1 && mapInfos != null ? mapInfos : new MapInfo[] {};
+			return !_disposed && cityGuideMap != null && _mapAttached == 1 && mapInfos != null ? mapInfos : new MapInfo[] {};
 		}
 
 		public void SetMapName(string mapName)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && !string.IsNullOrEmpty(mapName))
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && !string.IsNullOrEmpty(mapName))
 			{
 				try
 				{
@@ -693,7 +693,7 @@ namespace AlvoTra
 					}
 					// Recomputes the attached flag after all loads, since a single AddMap failure
 					// only logs and does not stop the loop.
-					var nch = dalvitixMap.GetNumberOfCharts();
+					var nch = cityGuideMap.GetNumberOfCharts();
 					Interlocked.Exchange(ref _mapAttached, nch > 0 ? 1 : 0);
 					UpdateMapInfos();
 				}
@@ -706,40 +706,40 @@ namespace AlvoTra
 
 		public bool InitControl()
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null)
 			{
 				try
 				{
 					// Configures the control before any interfaces are fetched. A failing
 					// mouse-button setup or jams interface only logs, while other failures abort
 					// and return false.
-					dalvitixMap.EnableMouseWheel(true);
-					dalvitixMap.EnableLazyRedraw(false);
-					dalvitixMap.EnableDoubleBufferRedraw(true);
+					cityGuideMap.EnableMouseWheel(true);
+					cityGuideMap.EnableLazyRedraw(false);
+					cityGuideMap.EnableDoubleBufferRedraw(true);
 					try
 					{
-						dalvitixMap.SetMouseButtonAction(1, 1);
+						cityGuideMap.SetMouseButtonAction(1, 1);
 					}
 					catch (Exception ex)
 					{
 						Logger.ErrorException("Ошибка настройка действия кнопки мыши", ex);
 					}
-					var contextSettings = (IContextSettings) dalvitixMap.GetContextSettings();
+					var contextSettings = (IContextSettings) cityGuideMap.GetContextSettings();
 					Interlocked.Exchange(ref _iContextSettings, contextSettings);
-					var route = (CityGuidePlugInLib.IRoute) dalvitixMap.GetIRoute();
+					var route = (CityGuidePlugInLib.IRoute) cityGuideMap.GetIRoute();
 					Interlocked.Exchange(ref Route, route);
 					try
 					{
-						var jams = (IJams) dalvitixMap.GetIJams();
+						var jams = (IJams) cityGuideMap.GetIJams();
 						Interlocked.Exchange(ref _iJams, jams);
 					}
 					catch (Exception ex)
 					{
 						Logger.ErrorException("Ошибка инициализации интерфейса пробок", ex);
 					}
-					var converter = (ICoordinateConverter) dalvitixMap.GetCoordinateConverter();
+					var converter = (ICoordinateConverter) cityGuideMap.GetCoordinateConverter();
 					Interlocked.Exchange(ref _iCoordinateConverter, converter);
 					if (contextSettings != null)
 					{
@@ -757,7 +757,7 @@ namespace AlvoTra
 					{
 					    // Routing Elapsed through the control marshals the callback onto the
 					    // control's UI thread, so Refresh runs where the ActiveX control lives.
-					    autoRefreshTimer.SynchronizingObject =dalvitixMap;
+					    autoRefreshTimer.SynchronizingObject =cityGuideMap;
                         // The timer is one-shot in effect: the handler stops it, and only the next
                         // SelfDraw starts it again. Refresh triggers that SelfDraw only while a
                         // chart is attached.
@@ -786,9 +786,9 @@ namespace AlvoTra
 
 		public Point Geo2Dev(GeoPoint geo)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
@@ -796,7 +796,7 @@ namespace AlvoTra
 					// untouched, the result is reported as ErrorPoint rather than a bogus pixel.
 					double scrX = int.MinValue;
 					double scrY = int.MinValue;
-					dalvitixMap.GeoToScreen(ConvertToRad(geo.Latitude), ConvertToRad(geo.Longitude), ref scrX, ref scrY);
+					cityGuideMap.GeoToScreen(ConvertToRad(geo.Latitude), ConvertToRad(geo.Longitude), ref scrX, ref scrY);
 					return scrX == int.MinValue || scrY == int.MinValue ? ErrorPoint : new Point((int) scrX, (int) scrY);
 				}
 				catch (Exception exception)
@@ -809,15 +809,15 @@ namespace AlvoTra
 
 		public Point Geo2Dev(MapLibrary.PreCalcGeoPoint geo)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
 					double scrX = int.MinValue;
 					double scrY = int.MinValue;
-					dalvitixMap.GeoToScreen(((MapLibrary.GeoPoint) geo).Latitude, ((MapLibrary.GeoPoint) geo).Longitude, ref scrX, ref scrY);
+					cityGuideMap.GeoToScreen(((MapLibrary.GeoPoint) geo).Latitude, ((MapLibrary.GeoPoint) geo).Longitude, ref scrX, ref scrY);
 					return scrX == int.MinValue || scrY == int.MinValue ? ErrorPoint : new Point((int) scrX, (int) scrY);
 				}
 				catch (Exception exception)
@@ -830,15 +830,15 @@ namespace AlvoTra
 
 		public Point Geo2Dev(double latitude, double longitude)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
 					double scrX = int.MinValue;
 					double scrY = int.MinValue;
-					dalvitixMap.GeoToScreen(ConvertToRad(latitude), ConvertToRad(longitude), ref scrX, ref scrY);
+					cityGuideMap.GeoToScreen(ConvertToRad(latitude), ConvertToRad(longitude), ref scrX, ref scrY);
 					return scrX == int.MinValue || scrY == int.MinValue ? ErrorPoint : new Point((int) scrX, (int) scrY);
 				}
 				catch (Exception exception)
@@ -851,9 +851,9 @@ namespace AlvoTra
 
 		public GeoPoint Dev2Geo(int x, int y)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
@@ -861,7 +861,7 @@ namespace AlvoTra
 					// longitude yields ErrorGeoPoint.
 					double lat = int.MinValue;
 					double lon = int.MinValue;
-					dalvitixMap.ScreenToGeo(x, y, ref lat, ref lon);
+					cityGuideMap.ScreenToGeo(x, y, ref lat, ref lon);
 					return lat == int.MinValue || lon == int.MinValue ? ErrorGeoPoint : new GeoPoint
 					{
 						Latitude = ConvertToDegree(lat),
@@ -882,9 +882,9 @@ namespace AlvoTra
 		/// </summary>
 		public IEnumerable<Point> Geo2DevArray(IEnumerable<GeoPoint> geoCoords)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1 && geoCoords != null)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1 && geoCoords != null)
 			{
 				var coordConverter = default(ICoordinateConverter);
 				Interlocked.Exchange(ref coordConverter, _iCoordinateConverter);
@@ -939,9 +939,9 @@ namespace AlvoTra
 		/// </summary>
 		public IEnumerable<GeoPoint> Dev2GeoArray(IEnumerable<Point> screenCoords)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1 && screenCoords != null)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1 && screenCoords != null)
 			{
 				var coordConverter = default(ICoordinateConverter);
 				Interlocked.Exchange(ref coordConverter, _iCoordinateConverter);
@@ -988,9 +988,9 @@ namespace AlvoTra
 
 		public IEnumerable<Point> Geo2DevArray(IEnumerable<MessageGeoCoords> geoCoords)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1 && geoCoords != null)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1 && geoCoords != null)
 			{
 				var coordConverter = default(ICoordinateConverter);
 				Interlocked.Exchange(ref coordConverter, _iCoordinateConverter);
@@ -1031,9 +1031,9 @@ namespace AlvoTra
 
 		public IEnumerable<Point> Geo2DevArray(IEnumerable<MessageGeoCoordsStorage> geoCoords)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1 && geoCoords != null)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1 && geoCoords != null)
 			{
 				var coordConverter = default(ICoordinateConverter);
 				Interlocked.Exchange(ref coordConverter, _iCoordinateConverter);
@@ -1074,15 +1074,15 @@ namespace AlvoTra
 
 		public GeoPoint Dev2Geo(Point point)
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
 					double lat = int.MinValue;
 					double lon = int.MinValue;
-					dalvitixMap.ScreenToGeo(point.X, point.Y, ref lat, ref lon);
+					cityGuideMap.ScreenToGeo(point.X, point.Y, ref lat, ref lon);
 					return lat == int.MinValue || lon == int.MinValue ? ErrorGeoPoint : new GeoPoint
 					{
 						Latitude = ConvertToDegree(lat),
@@ -1099,9 +1099,9 @@ namespace AlvoTra
 
 		public void Overview()
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				var chart = default(IChart);
 				Interlocked.Exchange(ref chart, _activeChart);
@@ -1122,13 +1122,13 @@ namespace AlvoTra
 
 		public void Refresh()
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
-					((Control) dalvitixMap).Refresh();
+					((Control) cityGuideMap).Refresh();
 				}
 				catch (Exception exception)
 				{
@@ -1139,9 +1139,9 @@ namespace AlvoTra
 
 		public void ZoomIn()
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
@@ -1157,9 +1157,9 @@ namespace AlvoTra
 
 		public void ZoomOut()
 		{
-			AxCityGuideControl dalvitixMap = null;
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			AxCityGuideControl cityGuideMap = null;
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
@@ -1200,7 +1200,7 @@ namespace AlvoTra
 		{
 			// Each call replaces the stored last route, which LastRoute returns only while a map
 			// is attached.
-			var route = new DALVITIXRouteHandler(this, from, to, routeType);
+			var route = new CityGuideRouteHandler(this, from, to, routeType);
 			Interlocked.Exchange(ref _lastRoute, route);
 			return route;
 		}
@@ -1216,13 +1216,13 @@ namespace AlvoTra
 
 		public string FindNearestAddress(GeoPoint geo)
 		{
-			var dalvitixMap = default(AxCityGuideControl);
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			var cityGuideMap = default(AxCityGuideControl);
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				try
 				{
-					var geoQueryInfo = (IGeoQueryInfo) dalvitixMap.GeoQuery(ConvertToRad(geo.Latitude), ConvertToRad(geo.Longitude));
+					var geoQueryInfo = (IGeoQueryInfo) cityGuideMap.GeoQuery(ConvertToRad(geo.Latitude), ConvertToRad(geo.Longitude));
 					if (geoQueryInfo != null)
 					{
 						return geoQueryInfo.GetTitle();
@@ -1240,9 +1240,9 @@ namespace AlvoTra
 
 		public GeoPoint LookForAddress(string address)
 		{
-			var dalvitixMap = default(AxCityGuideControl);
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1 &&
+			var cityGuideMap = default(AxCityGuideControl);
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1 &&
 				!string.IsNullOrEmpty(address))
 			{
 				var addressInfo = default(IAddressInfo);
@@ -1266,9 +1266,9 @@ namespace AlvoTra
 
 		public void SetJamsDrawMode(JamsDrawMode jamsDrawMode)
 		{
-			var dalvitixMap = default(AxCityGuideControl);
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			var cityGuideMap = default(AxCityGuideControl);
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				IContextSettings contextSettings = null;
 				Interlocked.Exchange(ref contextSettings, _iContextSettings);
@@ -1288,9 +1288,9 @@ namespace AlvoTra
 
 		public void SetOneWayDrawMode(bool showOneWay)
 		{
-			var dalvitixMap = default(AxCityGuideControl);
-			Interlocked.Exchange(ref dalvitixMap, _dalvitixMap);
-			if (!_disposed && dalvitixMap != null && _mapAttached == 1)
+			var cityGuideMap = default(AxCityGuideControl);
+			Interlocked.Exchange(ref cityGuideMap, _cityGuideMap);
+			if (!_disposed && cityGuideMap != null && _mapAttached == 1)
 			{
 				IContextSettings contextSettings = null;
 				Interlocked.Exchange(ref contextSettings, _iContextSettings);
@@ -1374,7 +1374,7 @@ namespace AlvoTra
 					}
 					// The control is nulled before disposal, so the getters and event handlers
 					// return their error or empty results from this point on.
-					var map = Interlocked.Exchange(ref _dalvitixMap, null);
+					var map = Interlocked.Exchange(ref _cityGuideMap, null);
 					if (map != null)
 					{
 						map.Dispose();

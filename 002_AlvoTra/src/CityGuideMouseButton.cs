@@ -3,7 +3,7 @@ namespace AlvoTra
 	/// <summary>
 	/// Кнопки мыши
 	/// </summary>
-	public enum DALVITIXMouseButton
+	public enum CityGuideMouseButton
 	{
 		/// <summary>
 		/// Values are powers of two, so buttons can be combined as flags.

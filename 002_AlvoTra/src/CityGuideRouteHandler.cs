@@ -13,7 +13,7 @@ namespace AlvoTra
 	/// <summary>
 	/// Класс, отвечающий за расчёт маршрута между точками
 	/// </summary>
-	public sealed class DALVITIXRouteHandler : MapHandler.IRoute, IDisposable
+	public sealed class CityGuideRouteHandler : MapHandler.IRoute, IDisposable
 	{
 		const int IntermediatePointType = 17;
 
@@ -24,7 +24,7 @@ namespace AlvoTra
 		MapHType _routeType;
 
 		static Logger _logger;
-		static Logger Logger { get { return _logger ?? (Core.NLoggerWrapper.GetLogger<DALVITIXRouteHandler>(ref _logger)); } }
+		static Logger Logger { get { return _logger ?? (Core.NLoggerWrapper.GetLogger<CityGuideRouteHandler>(ref _logger)); } }
 		/// <summary>
 		/// Конструктор
 		/// </summary>
@@ -32,7 +32,7 @@ namespace AlvoTra
 		/// <param name="from">Начальная точка</param>
 		/// <param name="to">Конечная точка</param>
 		/// <param name="routeType">Тип прокладки маршрута</param>
-		public DALVITIXRouteHandler(AlvoTra handler, GeoPoint from, GeoPoint to, MapHType routeType)
+		public CityGuideRouteHandler(AlvoTra handler, GeoPoint from, GeoPoint to, MapHType routeType)
 		{
 			if (handler == null) throw new ArgumentNullException("handler");
 
@@ -44,7 +44,7 @@ namespace AlvoTra
 
 			try
 			{
-				if (handler.DALVITIXMap == null) return;
+				if (handler.CityGuideMap == null) return;
 
 				GRoute route = handler.Route;
 				Interlocked.Exchange(ref route, handler.Route);
