@@ -96,20 +96,20 @@ namespace AlvoTra
 
 		private void CityGuideMapSelfDraw(object sender, _DCityGuideControlEvents_SelfDrawEvent e)
 		{
-			Action<IMapHandler, Graphics, Rectangle> shandler = null;
-			Interlocked.Exchange(ref shandler, _selfDrawHandler);
+			Action<IMapHandler, Graphics, Rectangle> selfDrawHandler = null;
+			Interlocked.Exchange(ref selfDrawHandler, _selfDrawHandler);
 			try
 			{
-				Timer autoResetTimer = null;
-				Interlocked.Exchange(ref autoResetTimer, _autoRefreshTimer);
-				if (!_disposed && autoResetTimer != null)
+				Timer autoRefreshTimer = null;
+				Interlocked.Exchange(ref autoRefreshTimer, _autoRefreshTimer);
+				if (!_disposed && autoRefreshTimer != null)
 				{
 					// The auto-refresh timer is stopped while the handler draws so a refresh
 					// cannot fire mid-paint. It is restarted below, which means every repaint
 					// pushes the next automatic refresh back by the full interval.
-					autoResetTimer.Stop();
+					autoRefreshTimer.Stop();
 				}
-				if (!_disposed && shandler != null)
+				if (!_disposed && selfDrawHandler != null)
 				{
 					try
 					{
@@ -123,7 +123,7 @@ namespace AlvoTra
 							// later zoom around this point and read it back, so both depend on at
 							// least one SelfDraw having run first.
 							_lastWindowCenter.Offset((selfDrawArea.Width) / 2, (selfDrawArea.Height) / 2);
-							shandler.Invoke(this, graph, selfDrawArea);
+							selfDrawHandler.Invoke(this, graph, selfDrawArea);
 						}
 					}
 					catch (Exception exception)
@@ -133,10 +133,10 @@ namespace AlvoTra
 				}
 				// Re-reads the field instead of reusing the local copy, because Dispose may have
 				// swapped the timer out to null while the handler was running.
-				Interlocked.Exchange(ref autoResetTimer, _autoRefreshTimer);
-				if (!_disposed && autoResetTimer != null)
+				Interlocked.Exchange(ref autoRefreshTimer, _autoRefreshTimer);
+				if (!_disposed && autoRefreshTimer != null)
 				{
-					autoResetTimer.Start();
+					autoRefreshTimer.Start();
 				}
 			}
 			catch (Exception exception)
@@ -151,11 +151,11 @@ namespace AlvoTra
 		/// </summary>
 		private void CityGuideMapOnMouseDown(object sender, _DCityGuideControlEvents_MouseDownEvent e)
 		{
-			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
-			Interlocked.Exchange(ref shandler, _mouseActionHandler);
+			Func<IMapHandler, MouseActions, Point, bool> mouseActionHandler = null;
+			Interlocked.Exchange(ref mouseActionHandler, _mouseActionHandler);
 			_lastMouseCoords.X = e.x;
 			_lastMouseCoords.Y = e.y;
-			if (!_disposed && shandler != null)
+			if (!_disposed && mouseActionHandler != null)
 			{
 				try
 				{
@@ -173,7 +173,7 @@ namespace AlvoTra
                             _lastButton = MouseButtons.Middle;
 						    break;
 					}
-                    if ((e.button == 1 || e.button == 2) && shandler.Invoke(this, e.button == 1 ? MouseActions.LeftButtonDown : MouseActions.RightButtonDown,
+                    if ((e.button == 1 || e.button == 2) && mouseActionHandler.Invoke(this, e.button == 1 ? MouseActions.LeftButtonDown : MouseActions.RightButtonDown,
 						new Point(e.x, e.y)))
 					{
 						// Flags that the handler consumed this press. The Click handler below
@@ -190,16 +190,16 @@ namespace AlvoTra
 
 		private void CityGuideMapOnMouseUp(object sender, _DCityGuideControlEvents_MouseUpEvent e)
 		{
-			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
-			Interlocked.Exchange(ref shandler, _mouseActionHandler);
+			Func<IMapHandler, MouseActions, Point, bool> mouseActionHandler = null;
+			Interlocked.Exchange(ref mouseActionHandler, _mouseActionHandler);
 			_lastMouseCoords.X = e.x;
 			_lastMouseCoords.Y = e.y;
-			if (!_disposed && shandler != null)
+			if (!_disposed && mouseActionHandler != null)
 			{
 				try
 				{
 					if (e.button == 1 || e.button == 2)
-						shandler.Invoke(this, e.button == 1 ? MouseActions.LeftButtonUp : MouseActions.RightButtonUp,
+						mouseActionHandler.Invoke(this, e.button == 1 ? MouseActions.LeftButtonUp : MouseActions.RightButtonUp,
 							new Point(e.x, e.y));
 				}
 				catch (Exception exception)
@@ -211,15 +211,15 @@ namespace AlvoTra
 
 		private void CityGuideMapOnMouseMove(object sender, _DCityGuideControlEvents_MouseMoveEvent e)
 		{
-			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
-			Interlocked.Exchange(ref shandler, _mouseActionHandler);
+			Func<IMapHandler, MouseActions, Point, bool> mouseActionHandler = null;
+			Interlocked.Exchange(ref mouseActionHandler, _mouseActionHandler);
 			_lastMouseCoords.X = e.x;
 			_lastMouseCoords.Y = e.y;
-			if (!_disposed && shandler != null)
+			if (!_disposed && mouseActionHandler != null)
 			{
 				try
 				{
-					shandler.Invoke(this, MouseActions.MouseMove, new Point(e.x, e.y));
+					mouseActionHandler.Invoke(this, MouseActions.MouseMove, new Point(e.x, e.y));
 				}
 				catch (Exception exception)
 				{
@@ -230,9 +230,9 @@ namespace AlvoTra
 
 		private void CityGuideMapOnMouseDblClick(object sender, EventArgs e)
 		{
-			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
-			Interlocked.Exchange(ref shandler, _mouseActionHandler);
-			if (!_disposed && shandler != null)
+			Func<IMapHandler, MouseActions, Point, bool> mouseActionHandler = null;
+			Interlocked.Exchange(ref mouseActionHandler, _mouseActionHandler);
+			if (!_disposed && mouseActionHandler != null)
 			{
 				try
 				{
@@ -240,7 +240,7 @@ namespace AlvoTra
 					// from the last mouse event.
 					if (_lastButton == MouseButtons.Left || _lastButton == MouseButtons.Right)
 					{
-						shandler.Invoke(
+						mouseActionHandler.Invoke(
 							this,
                             _lastButton == MouseButtons.Left ? MouseActions.LeftButtonDoubleClick : MouseActions.RightButtonDoubleClick,
                             new Point(_lastMouseCoords.X, _lastMouseCoords.Y));
@@ -255,9 +255,9 @@ namespace AlvoTra
 
 		private void CityGuideMapOnMouseClick(object sender, EventArgs e)
 		{
-			Func<IMapHandler, MouseActions, Point, bool> shandler = null;
-			Interlocked.Exchange(ref shandler, _mouseActionHandler);
-			if (!_disposed && shandler != null)
+			Func<IMapHandler, MouseActions, Point, bool> mouseActionHandler = null;
+			Interlocked.Exchange(ref mouseActionHandler, _mouseActionHandler);
+			if (!_disposed && mouseActionHandler != null)
 			{
 				try
 				{
@@ -999,7 +999,7 @@ namespace AlvoTra
 					Array pointArray;
 					try
 					{
-						var count = System.Linq.Enumerable.Count(geoCoords);
+						var count = geoCoords.Count();
 						var coords = new double[2 * count];
 						var index = 0;
 						foreach (var geo in geoCoords)
@@ -1042,7 +1042,7 @@ namespace AlvoTra
 					Array pointArray;
 					try
 					{
-						var count = System.Linq.Enumerable.Count(geoCoords);
+						var count = geoCoords.Count();
 						var coords = new double[2 * count];
 						var index = 0;
 						foreach (var geo in geoCoords)
@@ -1128,7 +1128,7 @@ namespace AlvoTra
 			{
 				try
 				{
-					((Control) cityGuideMap).Refresh();
+					cityGuideMap.Refresh();
 				}
 				catch (Exception exception)
 				{
@@ -1335,11 +1335,11 @@ namespace AlvoTra
 						Interlocked.Exchange(ref _mapInfos, null);
 						// The timer is swapped out before it is stopped, so a concurrent SelfDraw
 						// or Elapsed sees null and does not restart it.
-						var autoResetTimer = Interlocked.Exchange(ref this._autoRefreshTimer, null);
-						if (autoResetTimer != null)
+						var autoRefreshTimer = Interlocked.Exchange(ref _autoRefreshTimer, null);
+						if (autoRefreshTimer != null)
 						{
-							autoResetTimer.Stop();
-							autoResetTimer.Dispose();
+							autoRefreshTimer.Stop();
+							autoRefreshTimer.Dispose();
 						}
 					}
 					var chart = Interlocked.Exchange(ref _activeChart, null);

@@ -225,7 +225,7 @@ namespace AlvoTra
 						Logger.ErrorException("Ошибка при получении длительности проложенного маршрута", ex);
 					}
 				}
-				return TimeSpan.FromTicks(0);
+				return TimeSpan.Zero;
 			}
 		}
 
